@@ -36,14 +36,9 @@ namespace UnityEngine
 
     public class Object
     {
-        private string objectName = "";
         private bool destroyed;
 
-        public virtual string name
-        {
-            get => objectName;
-            set => objectName = value;
-        }
+        public virtual string name { get; set; } = "";
 
         public HideFlags hideFlags { get; set; }
 
@@ -112,6 +107,11 @@ namespace UnityEngine
 
         public void SetActive(bool value)
         {
+            if (value == activeSelf)
+            {
+                return;
+            }
+
             var changed = new List<MonoBehaviour>();
             if (!value)
             {
