@@ -1,6 +1,5 @@
 // Stand-in for the game's own types, which can't be had here, written from what the plug-in calls: the
 // emote wheel with its pages and slices, the HUD that opens it, and the local character.
-using System;
 using Photon.Pun;
 using TMPro;
 using UnityEngine;
