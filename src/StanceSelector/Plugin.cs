@@ -37,9 +37,9 @@ public sealed class Plugin : BaseUnityPlugin
     /// Created lazily by PrepareStancePage and kept for the plugin's lifetime; GetStancePage finds
     /// the stance page by reference equality with these exact instances.
     /// </summary>
-    private static readonly EmoteWheelData[] StanceEntries = new EmoteWheelData[8];
-    private static readonly Sprite[] StanceSprites = new Sprite[8];
-    private static readonly Sprite[] StanceHoveredSprites = new Sprite[8];
+    private static readonly EmoteWheelData[] StanceEntries = new EmoteWheelData[PageSize];
+    private static readonly Sprite[] StanceSprites = new Sprite[PageSize];
+    private static readonly Sprite[] StanceHoveredSprites = new Sprite[PageSize];
     /// <summary>
     /// The private "page" field of EmoteWheel is read and written through this accessor; it holds
     /// the page index the wheel draws.
