@@ -9,6 +9,7 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
+using Photon.Pun;
 using TMPro;
 
 namespace StanceSelector;
@@ -770,12 +771,12 @@ public sealed class Plugin : BaseUnityPlugin
 
         selectedStance = index;
         var view = character.photonView;
-        if (view.IsMine && Photon.Pun.PhotonNetwork.InRoom)
+        if (view.IsMine && PhotonNetwork.InRoom)
         {
             // Earlier buffered idle calls are removed first so players who join later receive only
             // the latest stance.
-            Photon.Pun.PhotonNetwork.RemoveBufferedRPCs(view.ViewID, "SetCharacterIdle_RPC");
-            view.RPC("SetCharacterIdle_RPC", Photon.Pun.RpcTarget.AllBuffered, index);
+            PhotonNetwork.RemoveBufferedRPCs(view.ViewID, "SetCharacterIdle_RPC");
+            view.RPC("SetCharacterIdle_RPC", RpcTarget.AllBuffered, index);
         }
         else
         {
